@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Photon.Pun;
@@ -48,10 +49,11 @@ internal static class Game
         Frames();
     }
 
+    // The second frame lets the plugin answer its own Hello with the bags of the level.
     internal static void Level()
     {
         GameStart.NextLevel();
-        Frames();
+        Frames(2);
     }
 
     internal static ValuableObject Valuable(string name, ValuableVolume.Type type = ValuableVolume.Type.Small, int value = 1200, float z = 1f)
@@ -76,6 +78,9 @@ internal static class Game
     }
 
     internal static TextMeshProUGUI Hud => UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == "StashAndDash HUD");
+
+    // The panel's text as it reads on screen, or null while it is hidden.
+    internal static string HudText => Hud ? Regex.Replace(Hud.text, "<[^>]*>", "") : null;
 
     internal static ValuableObject[] Valuables => UnityEngine.Object.FindObjectsOfType<ValuableObject>();
 }
