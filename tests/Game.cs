@@ -43,6 +43,20 @@ internal static class Game
         for (int i = 0; i < n; i++) Engine.Step(0.05f);
     }
 
+    // Runs frames in real time until done, as a game waits on the network.
+    internal static void RunUntil(Func<bool> done)
+    {
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(clock.Elapsed.TotalSeconds < 20, "Timed out. The game said:\n" + Out);
+            System.Threading.Thread.Sleep(20);
+            Engine.Step(0.02f);
+        }
+    }
+
+    internal static void RunUntil(string said) => RunUntil(() => Out.ToString().Contains(said));
+
     internal static void Press(KeyCode key)
     {
         Engine.Press(key);

@@ -15,6 +15,7 @@ public static class GameStart
 
     public static void Boot(string playerName = "Player")
     {
+        sceneViews = 0;
         new GameObject("Managers", typeof(RunManager), typeof(StatsManager), typeof(RoundDirector), typeof(AssetManager),
             typeof(AudioManager), typeof(ChatManager), typeof(MenuManager));
         var avatar = new GameObject("Player", typeof(PhotonView), typeof(PlayerAvatar), typeof(PhysGrabber)).GetComponent<PlayerAvatar>();

@@ -39,24 +39,30 @@ public class Relay
         while (true)
         {
             var client = listener.AcceptTcpClient();
-            new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            int actor = Admit(client);
+            new Thread(() => Serve(client, actor)) { IsBackground = true }.Start();
         }
     }
 
-    private void Serve(TcpClient client)
+    // Joins are taken one by one, in the order the players came.
+    private int Admit(TcpClient client)
     {
-        var reader = new BinaryReader(client.GetStream());
-        int me;
         lock (actors)
         {
-            me = ++lastActor;
+            int me = ++lastActor;
             Tell(actors.Keys, Join, me);
             actors[me] = new BinaryWriter(client.GetStream());
             Tell(new[] { me }, Welcome, me);
             foreach (int other in actors.Keys.Where(a => a != me)) Tell(new[] { me }, Join, other);
             Tell(new[] { me }, Master, actors.Keys.First());
+            Console.WriteLine($"#{me} joined");
+            return me;
         }
-        Console.WriteLine($"#{me} joined");
+    }
+
+    private void Serve(TcpClient client, int me)
+    {
+        var reader = new BinaryReader(client.GetStream());
         try
         {
             while (true)
