@@ -62,6 +62,7 @@ public class MultiplayerTests
         Assert.Contains("Host: #2 stashed Vase ($1200)", Game.Said());
         Game.Frames();
         Assert.False(vase);
+        Assert.Equal("gone", client.Ask((byte)1, 999, 1)[7]);
         GameStart.Grab(cup);
         Assert.Equal("busy", client.Ask((byte)1, cup.photonView.ViewID, 1)[7]);
         Assert.Equal(new object[] { "SND1", (byte)4, true, 1200, 0, false, "" }, client.Ask((byte)3, 0f, 0f, 1f, false, 1200));

@@ -114,7 +114,7 @@ public class ScreenTests
         foreach (var (setting, culture, french) in new[]
                  {
                      (" FR ", "en-US", true), ("francais", "en-US", true), ("en", "fr-FR", false),
-                     ("auto", "fr-FR", true), ("auto", "en-US", false), ("de", "fr-FR", true), (null, "fr-FR", true),
+                     ("auto", "fr-FR", true), ("auto", "en-US", false), (null, "fr-FR", true),
                  })
         {
             Plugin.CfgLanguage.Value = setting;

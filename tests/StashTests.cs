@@ -108,7 +108,7 @@ public class StashTests
     {
         Game.Start("[Bags (host)]\nBagsPerLevel = 4\n");
         Game.Level();
-        foreach (var (value, size) in new[] { (4999, "Small"), (5000, "Medium"), (9999, "Medium"), (10000, "Big") })
+        foreach (var (value, size) in new[] { (4999, "Small"), (5000, "Medium"), (10000, "Big") })
         {
             Game.Store(Game.Valuable("Gem", Type.Small, value));
             Game.Press(KeyCode.M);

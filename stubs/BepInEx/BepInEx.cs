@@ -43,7 +43,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -76,7 +75,7 @@ namespace BepInEx.Bootstrap
                     var meta = type.GetCustomAttribute<BepInPlugin>();
                     if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
-                    PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = (BaseUnityPlugin)manager.AddComponent(type) };
+                    PluginInfos[meta.GUID] = new PluginInfo { Instance = (BaseUnityPlugin)manager.AddComponent(type) };
                 }
             log.LogInfo($"Chainloader startup complete: {PluginInfos.Count} plugin(s)");
         }

@@ -87,7 +87,7 @@ public class ValuableObject : MonoBehaviour
 
 public class ExtractionPoint : MonoBehaviour
 {
-    public enum State { Idle, Active, Success }
+    public enum State { Idle, Active }
     public State currentState;
 }
 

@@ -16,7 +16,6 @@ namespace Photon.Realtime
     {
         public Player(int actorNumber) => ActorNumber = actorNumber;
         public int ActorNumber { get; }
-        public override string ToString() => "#" + ActorNumber;
     }
 
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }

@@ -3,7 +3,8 @@
  * MonoBehaviour, Transform, RectTransform) with no native engine behind it. Objects live in one
  * list; a destroyed object counts as false and equals null, as in Unity. Engine is the stand-in's
  * own hook: Step runs one frame (Time, then Start and Update on live, active behaviours by
- * reflection, then what was destroyed goes), Press holds a key down for the next frame, and Reset clears the scene.
+ * reflection, then what was destroyed goes), Press holds a key down for the next frame, and Reset
+ * clears the scene.
  */
 using System;
 using System.Collections.Generic;

@@ -26,8 +26,8 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514 }
+    public enum TextOverflowModes { Overflow }
+    public enum TextAlignmentOptions { TopLeft = 257 }
 
     public class TMP_FontAsset : Object { }
 
