@@ -45,10 +45,11 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            orphans = Read();
-            foreach (var e in entries.ToList())
-                if (orphans.TryGetValue((e.Section, e.Key), out var text)) e.SetSerializedValue(text);
+            var values = Read();
+            orphans = new Dictionary<(string, string), string>(values);
             foreach (var e in entries) orphans.Remove((e.Section, e.Key));
+            foreach (var e in entries.ToList())
+                if (values.TryGetValue((e.Section, e.Key), out var text)) e.SetSerializedValue(text);
         }
 
         private Dictionary<(string, string), string> Read()
