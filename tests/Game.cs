@@ -55,7 +55,8 @@ internal static class Game
         }
     }
 
-    internal static void RunUntil(string said) => RunUntil(() => Out.ToString().Contains(said));
+    // Console.Out is synchronized on itself: the relay's threads print through it too.
+    internal static void RunUntil(string said) => RunUntil(() => { lock (Console.Out) return Out.ToString().Contains(said); });
 
     internal static void Press(KeyCode key)
     {
@@ -86,9 +87,12 @@ internal static class Game
     // What the focus messages, sounds and log said since the last call.
     internal static string Said()
     {
-        string s = Out.ToString();
-        Out.GetStringBuilder().Clear();
-        return s;
+        lock (Console.Out)
+        {
+            string s = Out.ToString();
+            Out.GetStringBuilder().Clear();
+            return s;
+        }
     }
 
     internal static TextMeshProUGUI Hud => UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.name == "StashAndDash HUD");

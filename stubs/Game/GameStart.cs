@@ -13,13 +13,13 @@ public static class GameStart
 {
     private static int sceneViews;
 
-    public static void Boot(string playerName = "Player")
+    public static void Boot()
     {
         sceneViews = 0;
         new GameObject("Managers", typeof(RunManager), typeof(StatsManager), typeof(RoundDirector), typeof(AssetManager),
             typeof(AudioManager), typeof(ChatManager), typeof(MenuManager));
         var avatar = new GameObject("Player", typeof(PhotonView), typeof(PlayerAvatar), typeof(PhysGrabber)).GetComponent<PlayerAvatar>();
-        avatar.playerName = playerName;
+        avatar.playerName = "Player";
         avatar.steamID = "76561190000000001";
         if (PhotonNetwork.InRoom)
         {
