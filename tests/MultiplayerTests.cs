@@ -57,7 +57,9 @@ public class MultiplayerTests
         Game.Level();
         var vase = Game.Valuable("Vase");
         var cup = Game.Valuable("Cup", ValuableVolume.Type.Small, 800);
+        var bowl = Game.Valuable("Bowl", ValuableVolume.Type.Small, 500);
         using var client = new BareClient(port);
+        Assert.Equal(new object[] { "SND1", (byte)4, false, 0, 1, false, "empty" }, client.Ask((byte)3, 0f, 0f, 1f, false, 5000));
         Assert.Equal(new object[] { "SND1", (byte)2, 1, true, 1200, "Vase", 1, "" }, client.Ask((byte)1, vase.photonView.ViewID, 1));
         Assert.Contains("Host: #2 stashed Vase ($1200)", Game.Said());
         Game.Frames();
@@ -67,7 +69,8 @@ public class MultiplayerTests
         Assert.Equal("busy", client.Ask((byte)1, cup.photonView.ViewID, 1)[7]);
         Assert.Equal(new object[] { "SND1", (byte)4, true, 1200, 0, false, "" }, client.Ask((byte)3, 0f, 0f, 1f, false, 1200));
         Assert.Equal(1200f, Game.Valuables.Single(v => v.name.StartsWith("Surplus")).dollarValueCurrent);
-        Assert.Equal(new object[] { "SND1", (byte)4, false, 500, 0, false, "nobags" }, client.Ask((byte)3, 0f, 0f, 1f, false, 500));
+        client.Ask((byte)1, bowl.photonView.ViewID, 1);
+        Assert.Equal(new object[] { "SND1", (byte)4, false, 500, 0, false, "nobags" }, client.Ask((byte)3, 0f, 0f, 1f, false, 5000));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ namespace StashAndDash
         private const string Magic = "SND1";
 
         private static bool hostLevelReady;
+        private static bool hostSwitched;
         internal static bool HostHasMod;
 
         private static readonly Dictionary<int, int> totals = new Dictionary<int, int>();
@@ -86,6 +87,7 @@ namespace StashAndDash
             {
                 totals.Clear();
                 bagsUsed.Clear();
+                hostSwitched = false;
                 int levelsCompleted = RunManager.instance ? RunManager.instance.levelsCompleted : 0;
                 int bagEvery = Plugin.CfgBagEvery.Value;
                 bagLimit = Mathf.Clamp(Plugin.CfgStartBags.Value + (bagEvery > 0 ? levelsCompleted / bagEvery : 0), 1, Plugin.CfgMaxBags.Value);
@@ -205,7 +207,8 @@ namespace StashAndDash
             used = bagsUsed.TryGetValue(actor, out used) ? used : 0;
             left = bagLimit - used;
             int total;
-            value = totals.TryGetValue(actor, out total) && total > 0 ? total : Mathf.Clamp(claimed, 0, 10000000);
+            // Only a host that took over this level has no record of the stashes: then the claim stands.
+            value = totals.TryGetValue(actor, out total) ? total : hostSwitched ? Mathf.Clamp(claimed, 0, 10000000) : 0;
             if (value <= 0)
             {
                 return "empty";
@@ -478,6 +481,7 @@ namespace StashAndDash
             totals.Clear();
             bagsUsed.Clear();
             hostLevelReady = IsHost;
+            hostSwitched = true;
             if (IsHost)
             {
                 int levelsCompleted = RunManager.instance ? RunManager.instance.levelsCompleted : 0;
