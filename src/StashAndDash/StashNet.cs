@@ -132,8 +132,7 @@ namespace StashAndDash
             };
             if (IsHost)
             {
-                int value;
-                string error = HostStore(Me, vo, out value);
+                string error = HostStore(Me, vo, out int value);
                 OnStoreResult(id, error == null, value, Plugin.Clean(vo.name), cost, error);
                 return;
             }
@@ -146,8 +145,7 @@ namespace StashAndDash
             int claimed = Stash.Total;
             if (IsHost)
             {
-                int value, left;
-                string error = HostDrop(Me, pos, death, claimed, out value, out left);
+                string error = HostDrop(Me, pos, death, claimed, out int value, out int left);
                 OnDropResult(error == null, value, left, death, error);
                 return;
             }
@@ -194,8 +192,7 @@ namespace StashAndDash
                 return "toofar";
             }
             value = Mathf.Max(0, Mathf.RoundToInt(vo.dollarValueCurrent));
-            int total;
-            totals[actor] = (totals.TryGetValue(actor, out total) ? total : 0) + value;
+            totals[actor] = (totals.TryGetValue(actor, out int total) ? total : 0) + value;
             Plugin.Log.LogInfo(string.Format("Host: {0} stashed {1} (${2}), stash now ${3}.", Name(actor), Plugin.Clean(vo.name), value, totals[actor]));
             grabObject.DestroyPhysGrabObject();
             return null;
@@ -203,12 +200,10 @@ namespace StashAndDash
 
         private static string HostDrop(int actor, Vector3 pos, bool death, int claimed, out int value, out int left)
         {
-            int used;
-            used = bagsUsed.TryGetValue(actor, out used) ? used : 0;
+            bagsUsed.TryGetValue(actor, out int used);
             left = bagLimit - used;
-            int total;
             // Only a host that took over this level has no record of the stashes: then the claim stands.
-            value = totals.TryGetValue(actor, out total) ? total : hostSwitched ? Mathf.Clamp(claimed, 0, 10000000) : 0;
+            value = totals.TryGetValue(actor, out int total) ? total : hostSwitched ? Mathf.Clamp(claimed, 0, 10000000) : 0;
             if (value <= 0)
             {
                 return "empty";
@@ -270,8 +265,7 @@ namespace StashAndDash
 
         private static void AnswerHello(int actor)
         {
-            int used;
-            int left = bagLimit - (bagsUsed.TryGetValue(actor, out used) ? used : 0);
+            int left = bagLimit - (bagsUsed.TryGetValue(actor, out int used) ? used : 0);
             if (actor == Me)
             {
                 OnLimit(bagLimit, left);
@@ -321,8 +315,7 @@ namespace StashAndDash
 
         private static void OnStoreResult(int id, bool ok, int value, string name, int cost, string why)
         {
-            Pending pending;
-            pendingStore.TryGetValue(id, out pending);
+            pendingStore.TryGetValue(id, out Pending pending);
             pendingStore.Remove(id);
             if (!ok)
             {
@@ -401,11 +394,10 @@ namespace StashAndDash
                 return;
             }
             string magic = data[0] as string;
-            if (magic == null || magic != Magic || !(data[1] is byte))
+            if (magic != Magic || !(data[1] is byte type))
             {
                 return;
             }
-            byte type = (byte)data[1];
             try
             {
                 switch ((Msg)type)
@@ -423,8 +415,7 @@ namespace StashAndDash
                             int cost = (int)data[3];
                             PhotonView view = PhotonView.Find(viewId);
                             ValuableObject valuable = view ? view.GetComponent<ValuableObject>() : null;
-                            int value;
-                            string error = HostStore(sender, valuable, out value);
+                            string error = HostStore(sender, valuable, out int value);
                             Send(Msg.StoreRes, sender, viewId, error == null, value, valuable ? Plugin.Clean(valuable.name) : "", cost, error ?? "");
                         }
                         break;
@@ -433,8 +424,7 @@ namespace StashAndDash
                         {
                             Vector3 pos = new Vector3((float)data[2], (float)data[3], (float)data[4]);
                             bool death = (bool)data[5];
-                            int value, left;
-                            string error = HostDrop(sender, pos, death, (int)data[6], out value, out left);
+                            string error = HostDrop(sender, pos, death, (int)data[6], out int value, out int left);
                             Send(Msg.DropRes, sender, error == null, value, left, death, error ?? "");
                         }
                         break;
